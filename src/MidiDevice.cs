@@ -78,6 +78,7 @@ namespace Chip8 {
 			// MidiHandle and every later send and the close use it.
 			var Result = midiOutOpen(ref MidiHandle, -1, 0, 0, 0);
 			if (Result != MidiError.MMSYSERR_NOERROR) {
+				GC.SuppressFinalize(this);
 				throw new Exception("Opening MIDI device failed with error " + Result);
 			}
 		}

@@ -49,6 +49,17 @@ namespace Chip8 {
 			new MidiDevice();
 		}
 
+		[Fact]
+		public void FailedOpenThrowsAndLeavesTheProcessRunning() {
+			UseDevices();
+			Assert.Equal("Opening MIDI device failed with error MIDIERR_NODEVICE", Assert.Throws<Exception>(() => new MidiDevice()).Message);
+			UseDevices("out.mid");
+			var Device = new MidiDevice();
+			Assert.Equal("Opening MIDI device failed with error MMSYSERR_ALLOCATED", Assert.Throws<Exception>(() => new MidiDevice()).Message);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+		}
+
 		// A method of its own, so that a Debug build does not keep the device alive.
 		private static void OpenAndDrop() {
 			new MidiDevice();
