@@ -50,7 +50,7 @@ int midiOutGetDevCapsA(int DeviceId, MIDIOUTCAPS *Caps, int Size) {
 	if (Size != sizeof(MIDIOUTCAPS)) {
 		return MMSYSERR_INVALPARAM;
 	}
-	if ((unsigned)DeviceId >= FindDevice(DeviceId, Path)) {
+	if (DeviceId < 0 || DeviceId >= FindDevice(DeviceId, Path)) {
 		return MMSYSERR_BADDEVICEID;
 	}
 	memset(Caps, 0, Size);
