@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 namespace Chip8 {
 	class PlayNotes {
 		static int Main(string[] Args) {
@@ -12,9 +13,9 @@ namespace Chip8 {
 			foreach (var Caps in Device.Devices) {
 				Console.WriteLine(Caps.szPname);
 			}
-			foreach (var Note in Args) {
-				Device.SendMidiMessage(MidiDevice.MidiMessage.KeyPress, 0, int.Parse(Note), 100);
-				Device.SendMidiMessage(MidiDevice.MidiMessage.KeyRelease, 0, int.Parse(Note));
+			foreach (var Note in Args.Select(int.Parse)) {
+				Device.SendMidiMessage(MidiDevice.MidiMessage.KeyPress, 0, Note, 100);
+				Device.SendMidiMessage(MidiDevice.MidiMessage.KeyRelease, 0, Note);
 			}
 			return 0;
 		}
