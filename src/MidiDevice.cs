@@ -47,18 +47,18 @@ namespace Chip8 {
 		}
 
 		[DllImport("winmm.dll")]
-		private static extern MidiError midiOutOpen(ref int lphMidiOut, int uDeviceID, int dwCallback, int dwInstance, int dwFlags);
+		private static extern MidiError midiOutOpen(ref IntPtr lphMidiOut, int uDeviceID, IntPtr dwCallback, IntPtr dwInstance, int dwFlags);
 		[DllImport("winmm.dll")]
-		private static extern MidiError midiOutClose(int hMidiOut);
+		private static extern MidiError midiOutClose(IntPtr hMidiOut);
 		[DllImport("winmm.dll")]
-		private static extern MidiError midiOutShortMsg(int hMidiOut, int dwMsg);
+		private static extern MidiError midiOutShortMsg(IntPtr hMidiOut, int dwMsg);
 		[DllImport("winmm.dll", EntryPoint = "midiOutGetDevCapsA")]
 		private static extern MidiError midiOutGetDevCaps(int uDeviceID, ref MIDIOUTCAPS lpCaps, int uSize);
 		[DllImport("winmm.dll")]
 		private static extern Int16 midiOutGetNumDevs();
 
 		public readonly MIDIOUTCAPS[] Devices;
-		private int MidiHandle = -1;
+		private IntPtr MidiHandle = -1;
 
 		public int DeviceCount = -1;
 

@@ -3,6 +3,7 @@
 #include <fcntl.h>
 #include <libgen.h>
 #include <limits.h>
+#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -25,7 +26,7 @@ typedef struct {
 	int dwSupport;
 } MIDIOUTCAPS;
 
-// The open device's file descriptor, which is its handle too; -1 while the device is free.
+// The open device's file descriptor, -1 while the device is free; its address is the handle, pointer-sized.
 static int OpenDevice = -1;
 
 // Copies the path of device Id into Path, where there is one, and returns the number of devices.
@@ -59,7 +60,7 @@ int midiOutGetDevCapsA(int DeviceId, MIDIOUTCAPS *Caps, int Size) {
 }
 
 // Opens the default device, whatever the ID.
-int midiOutOpen(int *Handle, int DeviceId, int Callback, int Instance, int Flags) {
+int midiOutOpen(intptr_t *Handle, int DeviceId, intptr_t Callback, intptr_t Instance, int Flags) {
 	char Path[PATH_MAX];
 	if (FindDevice(0, Path) == 0) {
 		return MIDIERR_NODEVICE;
@@ -71,14 +72,14 @@ int midiOutOpen(int *Handle, int DeviceId, int Callback, int Instance, int Flags
 	if (OpenDevice == -1) {
 		return MIDIERR_NODEVICE;
 	}
-	*Handle = OpenDevice;
+	*Handle = (intptr_t)&OpenDevice;
 	return MMSYSERR_NOERROR;
 }
 
-int midiOutShortMsg(int Handle, int Message) {
+int midiOutShortMsg(intptr_t Handle, int Message) {
 	unsigned char Bytes[] = { Message, Message >> 8, Message >> 16 };
 	int Status = Message & 0xF0;
-	if (OpenDevice == -1 || Handle != OpenDevice) {
+	if (OpenDevice == -1 || Handle != (intptr_t)&OpenDevice) {
 		return MMSYSERR_INVALHANDLE;
 	}
 	// PatchChange and ChannelAfterTouch have one data byte, the other messages two.
@@ -86,8 +87,8 @@ int midiOutShortMsg(int Handle, int Message) {
 	return MMSYSERR_NOERROR;
 }
 
-int midiOutClose(int Handle) {
-	if (OpenDevice == -1 || Handle != OpenDevice) {
+int midiOutClose(intptr_t Handle) {
+	if (OpenDevice == -1 || Handle != (intptr_t)&OpenDevice) {
 		return MMSYSERR_INVALHANDLE;
 	}
 	close(OpenDevice);
