@@ -71,7 +71,7 @@ namespace Chip8 {
 				Devices[i] = new MIDIOUTCAPS();
 				// Each entry is filled in place, and the size passed must match the marshalled
 				// struct size.
-				midiOutGetDevCaps(i, ref Devices[i], (int)Marshal.SizeOf(Devices[i]));
+				midiOutGetDevCaps(i, ref Devices[i], Marshal.SizeOf(Devices[i]));
 			}
 
 			// Device ID -1 opens the default MIDI output device; the handle is written into
@@ -95,7 +95,7 @@ namespace Chip8 {
 			// Packs a short message into one int: status byte (message type OR channel) in the low
 			// byte, then the first data byte, then the second. For example, KeyPress on channel 1
 			// with note 60 and velocity 100 gives 0x90 | 1 | 60<<8 | 100<<16 = 0x643C91.
-			var Value = (int)Type | (int)Channel | DataByte1 << 8 | DataByte2 << 16;
+			var Value = (int)Type | Channel | DataByte1 << 8 | DataByte2 << 16;
 			var Result = midiOutShortMsg(MidiHandle, Value);
 			if (Result != MidiError.MMSYSERR_NOERROR) {
 				throw new Exception("Could not send MIDI message: " + Result);
